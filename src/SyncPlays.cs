@@ -183,10 +183,3 @@ internal struct SyncedPlay
 	internal byte Variant;
 	internal byte Place;
 }
-
-/// <summary>Where a play sent to every player is dispatched: as a 2D sound, or at a world position.</summary>
-internal enum SyncPlace : byte
-{
-	TwoD,
-	World,
-}

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using ForgeCore;
 using UnityEngine;
-using static ForgeAudio.Api;
 
 namespace ForgeAudio;
 
@@ -43,7 +42,7 @@ public readonly struct PlayResult
         => _status is not PlayStatus.Failed || _error.Code is not AudioError.None
         ? _error
         : new AudioFailure(AudioError.NotReady, "Uninitialized play result.");
-    public bool Accepted => _status is PlayStatus.Accepted or PlayStatus.StartedSilently;
+    public bool Accepted => _status is PlayStatus.Started or PlayStatus.Virtualized;
 
     internal PlayResult(PlayStatus status, AudioHandle handle = null, AudioFailure error = default)
     {
@@ -200,10 +199,10 @@ public sealed class AudioLibrary : IDisposable
             return true;
         var result = Play(current, GameContext.Ear, Silent);
         var step = result.Accepted || result.Status is PlayStatus.Throttled
-            ? PrewarmStep.Advance
+            ? PrewarmStep.Started
             : result.Status is PlayStatus.Failed && result.Error.Code is AudioError.ListenerUnavailable
-            ? PrewarmStep.Resume
-            : PrewarmStep.Skip;
+            ? PrewarmStep.Waiting
+            : PrewarmStep.Refused;
         var warning = _prewarm.Report(step, result.Error.Detail ?? result.Status.ToString());
         if (warning is not null)
             AudioLog.Report(AudioError.NotReady, warning);

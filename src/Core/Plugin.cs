@@ -167,7 +167,7 @@ internal sealed class Plugin : BasePlugin
         .Groups<HookGroup>(Id, typeof(Plugin).Assembly,
             t => t.GetCustomAttributes(typeof(LazyHookAttribute), false) is [LazyHookAttribute h] ? h.Group : null, (g, t, e) =>
             {
-                if (g == HookGroup.Base)
+                if (g == HookGroup.Body)
                 {
                     BodySounds.Disable("the game's feedback player could not be hooked: " + e);
                 }

@@ -42,7 +42,7 @@ public sealed class AudioCue
 
 	/// <summary>Plays the cue for every player as a 2D one: each player hears it with no world position.</summary>
 	public PlayResult PlayEverywhere(PlayOptions? options = null, bool reliable = false) =>
-		Resolve(out var cue) is { } missing ? missing : SyncPlays.Play(this, cue, SyncPlace.TwoD, default, options, reliable);
+		Resolve(out var cue) is { } missing ? missing : SyncPlays.Play(this, cue, SyncPlace.Local, default, options, reliable);
 
 	internal PlayResult? Resolve(out CueHandle? cue)
 	{

@@ -180,7 +180,7 @@ namespace ForgeAudio
                 try { observer(eventId); }
                 catch (Exception e)
                 {
-                    AudioLog.Report(AudioError.HandlerFailed,
+                    AudioLog.Report(AudioError.CallbackFailed,
                         "A game sound event observer failed: " + e);
                 }
             }

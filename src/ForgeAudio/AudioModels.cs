@@ -14,14 +14,6 @@ internal enum AudioCategory
 	Music,
 }
 
-/// <summary>How a category treats a new play when it is full.</summary>
-internal enum CategoryAdmission
-{
-	Room,
-	PushOut,
-	Refuse,
-}
-
 /// <summary>What a control applied to a running play does.</summary>
 internal enum ControlKind
 {
@@ -96,7 +88,7 @@ internal struct PlayRequest
 public enum PlayStatus
 {
 	Failed,
-	Played,
+	Started,
 	Virtualized,
 	DistanceCulled,
 	BudgetRejected,

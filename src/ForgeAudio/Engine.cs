@@ -227,7 +227,7 @@ internal static class Engine
         catch (Exception e)
         {
             End(playback, EndReason.Failed);
-            return Fail(library, cueName, AudioError.BackendRejected, "Unity refused to start the voice: " + e);
+            return Fail(library, cueName, AudioError.VoiceFailed, "Unity refused to start the voice: " + e);
         }
     }
 
@@ -365,7 +365,7 @@ internal static class Engine
         }
         catch (Exception e)
         {
-            AudioLog.Report(AudioError.BackendRejected,
+            AudioLog.Report(AudioError.VoiceFailed,
                 "Voice self-test failed: Unity could not create or start an AudioSource, so no sound can play: " + e);
         }
         finally

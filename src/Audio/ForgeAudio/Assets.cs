@@ -406,7 +406,7 @@ internal static class Assets
             string cueName = cue.Name + "#" + r.MixProfile + "." + r.MixVariant;
             AudioClip clip = MakeClip(library.Identity + "/" + cueName, audio);
             ClipLease lease = new("mix:" + library.Identity + "/" + cueName, clip,
-                CompressedBytes: 0, DecodedBytes: audio.Samples.Length * 4L)
+                compressed: 0, decoded: audio.Samples.Length * 4L)
             { References = 1 };
             DecodedBytes += lease.DecodedBytes;
             library.Assets.Add(lease);

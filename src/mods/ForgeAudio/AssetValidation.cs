@@ -5,9 +5,6 @@ using static System.StringComparison;
 
 namespace ForgeAudio;
 
-/// <summary>Decoded metadata of a validated single-stream mono/stereo Vorbis file.</summary>
-internal readonly record struct OggInfo(int Channels, int SampleRate, long Samples);
-
 /// <summary>Hostile-asset validation: Ogg page structure, then one Vorbis identification
 /// header parse.</summary>
 internal static class AssetValidation

@@ -28,7 +28,7 @@ internal static partial class ClipUpload
         }
         catch (System.Exception exception)
         {
-            Failure = new AudioFailure(AudioError.TransientResourceFailure, "PCM upload unavailable at startup: " + exception);
+            Failure = new AudioFailure(AudioError.EnvironmentUnavailable, "PCM upload unavailable at startup: " + exception);
             AudioLog.Report(Failure.Value);
         }
     }

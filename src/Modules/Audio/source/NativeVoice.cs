@@ -1,7 +1,5 @@
 using Il2CppInterop.Runtime;
 using UnityEngine;
-using UnityEngine.Audio;
-using UnityEngine.SceneManagement;
 
 namespace ForgeAudio;
 

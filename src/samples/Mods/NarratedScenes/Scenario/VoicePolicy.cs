@@ -41,7 +41,7 @@ internal static class VoicePolicy
         {
             AudioCategory.Voice => VoiceGroup.Dialogue,
             _ when priority >= 200 => VoiceGroup.Warning,
-            AudioCategory.Ambience or AudioCategory.Music when loop => VoiceGroup.Music,
+            AudioCategory.Ambience or AudioCategory.Music when loop => VoiceGroup.EnvironmentLoop,
             _ => VoiceGroup.General,
         };
 }
