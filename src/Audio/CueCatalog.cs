@@ -28,6 +28,100 @@ internal static class CueCatalog
 
 	internal static bool IsOgg(string file) => string.Equals(Path.GetExtension(file), ".ogg", StringComparison.OrdinalIgnoreCase);
 
+	/// The library's buses and cues from its files (relative names) and its cues.forge text (null when there is none).
+	/// A bad text or bus fails the library (Error); a bad cue fails that cue alone (Failures).
+	internal static Catalog Build(IEnumerable<string> files, string? cues)
+	{
+		var catalog = new Catalog();
+
+		// The clip pool: each .ogg file's posix name, mapped to the name the loader reads it by.
+		var oggs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		var others = new List<string>();
+
+		foreach (var file in files)
+		{
+			if (IsOgg(file)) oggs.TryAdd(ForgeCore.PosixPath.ToPosix(file), file);
+			else if (OtherAudio.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase)) others.Add(file);
+		}
+
+		if (cues is null)
+		{
+			catalog.Error = new AudioFailure(AudioError.InvalidSettings, $"there is no {SettingsFile}; it must define the buses and cues.");
+
+			return catalog;
+		}
+
+		if (Encoding.UTF8.GetByteCount(cues) > MaxSettingsBytes)
+		{
+			catalog.Error = new AudioFailure(AudioError.InvalidSettings, $"{SettingsFile} is larger than {MaxSettingsBytes} bytes.");
+
+			return catalog;
+		}
+
+		try
+		{
+			using var document = JsonDocument.Parse(cues);
+			var root = document.RootElement;
+
+			CheckFields(root, ["buses", "cues"], "top-level");
+
+			if (root.TryGetProperty("buses", out var buses))
+			{
+				if (buses.ValueKind != JsonValueKind.Object) throw new FormatException("\"buses\" must be an object of bus name to bus.");
+
+				foreach (var bus in buses.EnumerateObject())
+				{
+					if (!catalog.Buses.TryAdd(bus.Name, ParseBus(bus.Name, bus.Value)))
+						throw new FormatException($"bus '{bus.Name}' is defined twice.");
+				}
+			}
+
+			if (root.TryGetProperty("cues", out var list))
+			{
+				if (list.ValueKind != JsonValueKind.Object) throw new FormatException("\"cues\" must be an object of cue name to cue.");
+
+				foreach (var cue in list.EnumerateObject())
+				{
+					try
+					{
+						if (catalog.Cues.Remove(cue.Name) || catalog.Failures.ContainsKey(cue.Name))
+							throw new FormatException("it is defined twice.");
+
+						catalog.Cues.Add(cue.Name, ParseCue(cue.Name, cue.Value, oggs, catalog.Buses));
+					}
+					catch (Exception error) when (error is FormatException or InvalidOperationException)
+					{
+						catalog.Failures[cue.Name] = new AudioFailure(AudioError.InvalidSettings, $"cue '{cue.Name}': {error.Message}");
+					}
+				}
+			}
+		}
+		catch (JsonException error)
+		{
+			catalog.Error = new AudioFailure(AudioError.InvalidSettings, $"{SettingsFile} is not valid JSON: {error.Message}");
+
+			return catalog;
+		}
+		catch (Exception error) when (error is FormatException or InvalidOperationException)
+		{
+			catalog.Error = new AudioFailure(AudioError.InvalidSettings, $"{SettingsFile}: {error.Message}");
+
+			return catalog;
+		}
+
+		// A sound in another format is the reason its cue is missing.
+		foreach (var file in others)
+		{
+			var name = CueName(file);
+
+			if (!catalog.Cues.ContainsKey(name))
+				catalog.Failures[name] = new AudioFailure(AudioError.UnsupportedCodec,
+					$"'{ForgeCore.PosixPath.ToPosix(file)}' is {Path.GetExtension(file)}, which cannot be played; convert it to .ogg (Ogg Vorbis).");
+		}
+
+		return catalog;
+	}
+
 	private static void CheckFields(JsonElement value, string[] known, string what)
 	{
 		if (value.ValueKind != JsonValueKind.Object) throw new FormatException($"{what} must be an object.");

@@ -5,6 +5,7 @@ using System.Threading;
 using NVorbis;
 using NVorbis.Contracts;
 using NVorbis.Ogg;
+using IPacketProvider = NVorbis.Contracts.IPacketProvider;
 
 namespace ForgeAudio;
 
@@ -28,7 +29,7 @@ internal static class VorbisDecode
     private static DecodedAudio DecodeChecked(byte[] bytes, OggInfo info, CancellationToken cancellation)
     {
         using var stream = new MemoryStream(bytes, writable: false);
-        using var container = new ContainerReader(stream, leaveOpen: true);
+        using var container = new ContainerReader(stream, closeOnDispose: false);
         IPacketProvider provider = null;
         container.NewStreamCallback = candidate =>
         {

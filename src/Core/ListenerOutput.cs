@@ -54,6 +54,92 @@ internal static class ListenerOutput
         _owned = null;
     }
 
+    /// <summary>How long a scene scan is trusted while the selection holds, in seconds.</summary>
+    private const double ScanInterval = 1d;
+
+    /// <summary>
+    /// Chooses this frame's listener with <see cref="ListenerPolicy.Decide"/>. A new camera or a level transition
+    /// drops the selection; the scene is scanned when the selection is lost, and otherwise once per
+    /// <see cref="ScanInterval"/>.
+    /// </summary>
+    internal static void Refresh(Camera camera, double now, bool transitioned)
+    {
+        nint pointer = camera.Gone() ? IntPtr.Zero : camera.Pointer;
+
+        if (transitioned || pointer != _camera)
+        {
+            _selected = null;
+            _scanned = false;
+            _camera = pointer;
+        }
+
+        if (!Active(_selected) || now >= _nextScan)
+        {
+            _nextScan = now + ScanInterval;
+            Cached.Clear();
+
+            foreach (AudioListener listener in UnityEngine.Object.FindObjectsOfType<AudioListener>())
+            {
+                if (!Alive(_owned) || listener.Pointer != _owned!.Pointer)
+                {
+                    Cached.Add(listener);
+                }
+            }
+        }
+
+        AudioListener? other = null;
+        int otherActive = 0;
+
+        foreach (AudioListener listener in Cached)
+        {
+            if (Active(listener))
+            {
+                other ??= listener;
+                otherActive++;
+            }
+        }
+
+        if (otherActive > 1 && !_duplicateReported)
+        {
+            _duplicateReported = true;
+            AudioLog.Report(AudioError.EnvironmentUnavailable,
+                otherActive + " active audio listeners besides ForgeAudio's; Unity plays through only one of them.");
+        }
+
+        bool cameraActive = Active(camera);
+        bool ownedOnCamera = cameraActive && Alive(_owned) && _owned!.gameObject.Pointer == camera.gameObject.Pointer;
+
+        switch (ListenerPolicy.Decide(cameraActive, ownedOnCamera, otherActive))
+        {
+            case ListenerDecision.ReuseExternal:
+                if (!_scanned || !Active(_selected))
+                {
+                    _selected = other;
+                }
+
+                _scanned = true;
+                ReleaseOwned();
+                break;
+
+            case ListenerDecision.Unavailable:
+                _selected = null;
+                _scanned = false;
+                break;
+
+            case ListenerDecision.CreateOwned:
+                ReleaseOwned();
+                _owned = camera.gameObject.AddComponent<AudioListener>();
+                _selected = _owned;
+                _scanned = false;
+                break;
+
+            case ListenerDecision.KeepOwned:
+                _selected = _owned;
+                _scanned = false;
+                break;
+        }
+    }
+
     /// <summary>Releases the owned listener and forgets the selection, at unload.</summary>
     internal static void Shutdown()
     {
@@ -61,7 +147,7 @@ internal static class ListenerOutput
         _selected = null;
         Cached.Clear();
         _scanned = false;
-        _camera = nint.Zero;
+        _camera = IntPtr.Zero;
         _nextScan = 0d;
         _duplicateReported = false;
     }

@@ -163,7 +163,7 @@ internal sealed class Plugin : BasePlugin
         return true;
     }
 
-    private static readonly LazyGroups<HookGroup> Groups = Patches
+    private static readonly LazyGroups<HookGroup> Groups = ForgeCore.Patches
         .Groups<HookGroup>(Id, typeof(Plugin).Assembly,
             t => t.GetCustomAttributes(typeof(LazyHookAttribute), false) is [LazyHookAttribute h] ? h.Group : null, (g, t, e) =>
             {

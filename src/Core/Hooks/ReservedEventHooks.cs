@@ -28,7 +28,7 @@ internal static class ReservedEventHooks
 
         Enemies.EnemyAgent? owner = __instance.m_owner;
         CellSoundPlayer? player = owner != null ? owner.Sound : null;
-        ReservedEvents.Taken(__0, player != null ? player.Pointer : nint.Zero, default, false);
+        ReservedEvents.Taken(__0, player != null ? player.Pointer : IntPtr.Zero, default, false);
         return false;
     }
 
@@ -70,7 +70,7 @@ internal static class ReservedEventHooks
     private static bool StaticAt(uint __0, Vector3 __1, ref ulong __result)
     {
         // No RaiseGameEvent here: this call doesn't tell whose sound it is.
-        if (!ReservedEvents.Taken(__0, nint.Zero, __1, true))
+        if (!ReservedEvents.Taken(__0, IntPtr.Zero, __1, true))
         {
             return true;
         }
@@ -84,7 +84,7 @@ internal static class ReservedEventHooks
     [HarmonyPrefix]
     private static bool Delayed(uint __0, Vector3 __1, ref uint __result)
     {
-        if (!ReservedEvents.Taken(__0, nint.Zero, __1, true))
+        if (!ReservedEvents.Taken(__0, IntPtr.Zero, __1, true))
         {
             return true;
         }

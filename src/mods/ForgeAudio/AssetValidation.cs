@@ -110,7 +110,7 @@ internal sealed class ClaimBook<T> where T : class
     internal T Find(nint pointer, int kind)
     {
         if (_live.Count == 0) return null;
-        if (pointer == nint.Zero || !_byPointer.TryGetValue(pointer, out var entries)) return null;
+        if (pointer == IntPtr.Zero || !_byPointer.TryGetValue(pointer, out var entries)) return null;
         // Entries are stored first by priority then by time.
         for (var i = 0; i < entries.Count; i++) if ((entries[i].Kinds & kind) != 0) return entries[i].Owner;
         return null;
@@ -121,7 +121,7 @@ internal sealed class ClaimBook<T> where T : class
         entry.Pointers = pointers;
         foreach (var pointer in pointers)
         {
-            if (pointer == nint.Zero) continue;
+            if (pointer == IntPtr.Zero) continue;
             if (!_byPointer.TryGetValue(pointer, out var entries)) _byPointer[pointer] = entries = [];
             if (entries.Contains(entry)) continue;
             // Priority order, with ties going to the newest claim.

@@ -138,3 +138,37 @@ internal static class BodySoundRooted
         return !BodySounds.Taken(__instance, BodySound.Movement, default, false);
     }
 }
+
+internal static partial class BodySounds
+{
+    /// <summary>
+    /// Whether a live claim covers the player's root for <paramref name="kind"/> and its handler played, so the
+    /// game's sound is skipped. The handler gets <paramref name="position"/>, or the root's position when the play
+    /// is not positioned. A throwing handler is reported once per claim, and the game's sound plays.
+    /// </summary>
+    internal static bool Taken(FeedbackPlayer player, BodySound kind, Vector3 position, bool positioned)
+    {
+        if (_rootOffset < 0 || Book.Count == 0) return false;
+
+        var rootPointer = System.Runtime.InteropServices.Marshal.ReadIntPtr(player.Pointer + _rootOffset);
+        var claim = Book.Find(rootPointer, (int)kind);
+        if (claim == null) return false;
+
+        try
+        {
+            if (!positioned) position = Il2CppInterop.Runtime.Runtime.Il2CppObjectPool.Get<Transform>(rootPointer).position;
+            return claim.Handler.Play(kind, position);
+        }
+        catch (System.Exception exception)
+        {
+            // Reported once: a handler that throws would otherwise repeat its message on every step.
+            if (!claim.HandlerFailed)
+            {
+                AudioLog.Report(AudioError.CallbackFailed, $"{claim.ModId}: body sound handler failed ({exception}).");
+            }
+
+            claim.HandlerFailed = true;
+            return false;
+        }
+    }
+}

@@ -33,6 +33,13 @@ internal static partial class ClipUpload
         }
     }
 
+    /// <summary>Throws when IL2CPP has no method of this name and parameter count on the class.</summary>
+    internal static void RequireNativeMethod(System.IntPtr klass, string name, int parameters)
+    {
+        if (IL2CPP.il2cpp_class_get_method_from_name(klass, name, parameters) == System.IntPtr.Zero)
+            throw new System.MissingMethodException($"Native method {name} with {parameters} parameters is unavailable.");
+    }
+
     /// <summary>Copy the decoded samples into a native array and upload them into the clip.</summary>
     internal static void SetData(AudioClip clip, DecodedAudio audio)
     {

@@ -1,5 +1,6 @@
 using Il2CppInterop.Runtime;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace ForgeAudio;
 

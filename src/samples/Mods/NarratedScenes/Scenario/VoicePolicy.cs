@@ -35,6 +35,35 @@ internal static class VoicePolicy
     internal static int Reserved(VoiceGroup group)
         => group switch { VoiceGroup.General => 0, _ => 8 };
 
+    private static readonly int Groups = Enum.GetValues<VoiceGroup>().Length;
+
+    /// <summary>
+    /// The voice to start <paramref name="incoming"/> on, or -1 (null ranks are free
+    /// voices). A free voice first, unless every free one is withheld for the other
+    /// groups' unused reserved seats; else the weakest voice it may steal.
+    /// </summary>
+    internal static int Select(VoiceRank?[] ranks, VoiceRank incoming, double now)
+    {
+        int free = -1, freeCount = 0;
+        Span<int> used = stackalloc int[Groups];
+        for (var i = 0; i < ranks.Length; i++)
+        {
+            if (ranks[i] is { } rank) used[(int)rank.Group]++;
+            else if (freeCount++ == 0) free = i;
+        }
+
+        var withheld = 0;
+        for (var group = 0; group < Groups; group++)
+            if (group != (int)incoming.Group) withheld += Math.Max(0, Reserved((VoiceGroup)group) - used[group]);
+        if (freeCount > withheld) return free;
+
+        var victim = -1;
+        for (var i = 0; i < ranks.Length; i++)
+            if (ranks[i] is { } rank && CanSteal(incoming, rank, now) && (victim < 0 || Less(rank, ranks[victim]!.Value)))
+                victim = i;
+        return victim;
+    }
+
     /// <summary>Where a sound belongs, from its category and how it is authored.</summary>
     internal static VoiceGroup Group(AudioCategory category, bool loop, int priority)
         => category switch
