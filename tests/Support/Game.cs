@@ -22,14 +22,18 @@ internal static class Game
 
     static Game()
     {
-        new Thread(() => { foreach (Action action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
+        // Nothing here reads this class's statics off the constructor's thread: that would wait for the constructor.
+        BlockingCollection<Action> work = Work;
+        new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
         Paths.ConfigPath = Directory.CreateTempSubdirectory("forge-audio-config").FullName;
+        BasePlugin plugin = null;
         Do(() =>
         {
             Type type = typeof(AudioKit).Assembly.GetTypes().Single(t => t.IsDefined(typeof(BepInPlugin), false));
-            Plugin = (BasePlugin)Activator.CreateInstance(type, nonPublic: true);
-            Plugin.Load();
+            plugin = (BasePlugin)Activator.CreateInstance(type, nonPublic: true);
+            plugin.Load();
         });
+        Plugin = plugin;
     }
 
     /// <summary>Runs <paramref name="action"/> on the main thread and waits for it.</summary>
@@ -68,4 +72,40 @@ internal static class Game
 
     /// <summary>Steps frames for <paramref name="seconds"/> of real time.</summary>
     internal static void Frames(double seconds) => Until(() => false, seconds);
+
+    /// <summary>Puts the game into a level with its settings loaded and the local player at the origin, facing +z
+    /// (so +x is to the right), and steps a frame so that the listener is there.</summary>
+    internal static void Level()
+    {
+        Do(() =>
+        {
+            Host.LoadGameSettings();
+            Host.Focus(true);
+            Host.EnterLevel();
+            PlayerAgent player = Host.PlaceLocalPlayer(UnityEngine.Vector3.zero);
+            player.FPSCamera.transform.position = UnityEngine.Vector3.zero;
+            Host.Step();
+        });
+        Frames(0.05);
+    }
+
+    /// <summary>Loads the library in <paramref name="folder"/> (the test library by default) and steps frames until
+    /// it is loaded.</summary>
+    internal static AudioLibrary Load(string identity, string folder = null)
+    {
+        AudioLibrary library = Get(() => AudioKit.Load(identity, folder ?? Library));
+        if (!Until(() => library.IsLoaded, 20)) throw new TimeoutException(identity + " did not load.");
+        return library;
+    }
+
+    /// <summary>The plug-in's log lines written while <paramref name="action"/> runs.</summary>
+    internal static List<string> Logged(Action action)
+    {
+        List<string> lines = new();
+        EventHandler<BepInEx.Logging.LogEventArgs> listen = (_, e) => { lock (lines) lines.Add(e.Data?.ToString()); };
+        BepInEx.Logging.Logger.LogEvent += listen;
+        try { action(); }
+        finally { BepInEx.Logging.Logger.LogEvent -= listen; }
+        return lines;
+    }
 }
