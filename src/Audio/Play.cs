@@ -160,7 +160,7 @@ public sealed class AudioLibrary : IDisposable
     public AudioSustain Sustain(string cue, Transform owner, PlayOptions options = null,
         Func<bool> keepWhile = null)
     {
-        if (owner == null) throw new ArgumentNullException(nameof(owner));
+        if (owner is null) throw new ArgumentNullException(nameof(owner));
         var sustain = new AudioSustain(this, cue, owner, options, keepWhile);
         if (NativeObjects.Gone(owner) || IsDisposed)
         {
