@@ -87,6 +87,8 @@ internal static class SyncPlays
 		// A burst held off here, or a play refused for a reason the other players would share, is not sent.
 		if (here.Status is PlayStatus.Throttled || here.Status is PlayStatus.Failed && here.Error!.Code is
 			AudioError.NotReady or AudioError.LibraryDisposed or AudioError.WrongThread or AudioError.InvalidOptions) return here;
+		// A library left out under its network name (see Register) plays here alone.
+		if (!Libraries.TryGetValue(reference.Library.Key, out var registered) || !ReferenceEquals(registered, reference.Library)) return here;
 
 		Send(SyncCodec.Encode(reference.Library.Key, reference.Key, place, position.x, position.y, position.z,
 			request.Gain, request.CueGain, request.Pitch, request.StartSeconds, request.Dimension, request.Variant), reliable, cue);

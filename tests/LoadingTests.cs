@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using HarmonyLib;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 using Xunit;
@@ -44,7 +45,7 @@ public class LoadingTests
     public void NamedFilesLoadMakesEveryCuePlayableAndSharesAnIdenticalFilesClip()
     {
         Game.Level();
-        AudioLibrary folder = Game.Load("LoadingTests.shared-folder"), named = null;
+        AudioLibrary folder = Game.Load("LoadingTests.shared-folder"), named = null, sub = null;
         try
         {
             Dictionary<string, string> files = Directory.GetFiles(Game.Library, "*.ogg").ToDictionary(Path.GetFileName);
@@ -57,8 +58,15 @@ public class LoadingTests
                 Assert.Same(folder.Cues["beep"].Clips[0][0].Clip, loading.Cues["beep"].Clips[0][0].Clip);
                 Assert.NotSame(folder.Cues["impact"].Clips[0][0].Clip, loading.Cues["impact"].Clips[0][0].Clip);
             });
+
+            // a file named with a Windows subfolder is the cue of its posix name
+            sub = Game.Get(() => AudioKit.Load("LoadingTests.subfolder", "{" + UiBus + ", \"cues\": { \"sounds/beep\": { \"bus\": \"ui\" } } }",
+                new Dictionary<string, string> { ["sounds\\beep.ogg"] = files["beep.ogg"] }));
+            AudioLibrary subfolder = sub;
+            Assert.True(Game.Until(() => subfolder.IsLoaded, 20));
+            Assert.Equal(PlayStatus.Started, Game.Get(() => subfolder.Play("sounds/beep").Status));
         }
-        finally { Game.Do(() => { folder.Dispose(); named?.Dispose(); }); }
+        finally { Game.Do(() => { folder.Dispose(); named?.Dispose(); sub?.Dispose(); }); }
     }
 
     [Fact]
@@ -116,13 +124,16 @@ public class LoadingTests
         byte[] beep = Beep();
         string cues = "{" + UiBus + ", \"cues\": { \"beep\": { \"bus\": \"ui\" }, \"loud\": { \"bus\": \"ui\", \"gain\": 9 },"
             + " \"notogg\": { \"bus\": \"ui\" }, \"truncated\": { \"bus\": \"ui\" }, \"chained\": { \"bus\": \"ui\" }, \"big\": { \"bus\": \"ui\" },"
-            + " \"mixed\": { \"bus\": \"ui\", \"layers\": [ { \"clips\": [\"beep.ogg\"] }, { \"clips\": [\"truncated.ogg\"], \"offsetMs\": 50 } ] } } }";
+            + " \"mixed\": { \"bus\": \"ui\", \"layers\": [ { \"clips\": [\"beep.ogg\"] }, { \"clips\": [\"truncated.ogg\"], \"offsetMs\": 50 } ] },"
+            + " \"refused\": { \"bus\": \"ui\", \"layers\": [ { \"clips\": [\"beep.ogg\"] }, { \"clips\": [\"loud.ogg\"], \"offsetMs\": 50 } ] } } }";
         string folder = Folder(cues, ("beep.ogg", beep), ("loud.ogg", beep), ("notogg.ogg", "RIFF....WAVEfmt "u8.ToArray().Concat(new byte[100]).ToArray()),
             ("truncated.ogg", beep[..(beep.Length - 200)]), ("chained.ogg", beep.Concat(beep).ToArray()), ("song.wav", new byte[64]));
         using (FileStream big = File.Create(Path.Combine(folder, "big.ogg"))) big.SetLength((64L << 20) + 1);
         AudioLibrary library = null;
+        Harmony harmony = new("ForgeAudio.Tests.RefusedMix");
         try
         {
+            harmony.Patch(AccessTools.Method(typeof(AudioClip), nameof(AudioClip.SetData)), prefix: new HarmonyMethod(typeof(LoadingTests), nameof(RefuseMix)));
             library = Game.Load("LoadingTests.cue-failures", folder);
             Game.Do(() =>
             {
@@ -137,6 +148,7 @@ public class LoadingTests
                     ("chained", AudioError.UnsupportedCodec, "chained"),
                     ("big", AudioError.AssetLimit, "exceeds 64 MiB"),
                     ("mixed", AudioError.UnsupportedCodec, "truncated"),
+                    ("refused", AudioError.DecodeFailed, "Unity refused decoded PCM."),
                     ("song", AudioError.UnsupportedCodec, "convert it to .ogg"),
                 })
                 {
@@ -149,9 +161,18 @@ public class LoadingTests
         }
         finally
         {
+            harmony.UnpatchAll(harmony.Id);
             if (library != null) Game.Do(library.Dispose);
             Directory.Delete(folder, true);
         }
+    }
+
+    // Unity refusing the PCM of a mix of the cue "refused".
+    private static bool RefuseMix(AudioClip clip, ref bool __result)
+    {
+        if (!clip.name.Contains("/refused#")) return true;
+        __result = false;
+        return false;
     }
 
     [Fact]

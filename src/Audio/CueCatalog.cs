@@ -195,7 +195,7 @@ internal static class CueCatalog
 		}
 		else
 		{
-			var single = oggs.Keys.FirstOrDefault(file => string.Equals(CueName(file), name, StringComparison.OrdinalIgnoreCase))
+			var single = oggs.FirstOrDefault(file => string.Equals(CueName(file.Key), name, StringComparison.OrdinalIgnoreCase)).Value
 				?? throw new FormatException("there is no file " + name + ".ogg and no layers list.");
 
 			cue.Layers = [ new LayerDefinition { Clips = [ single ] } ];

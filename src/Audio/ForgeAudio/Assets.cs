@@ -418,7 +418,7 @@ internal static class Assets
                 r.MixProfile++;
             }
         }
-        catch (Exception e) when (e is InvalidDataException or KeyNotFoundException or ArgumentException)
+        catch (Exception e)
         {
             // a file invalid at even one of a cue's profiles fails the cue
             Report(library, cue!, new AudioFailure(AudioError.DecodeFailed,
