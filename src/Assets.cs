@@ -152,10 +152,10 @@ internal static class Assets
                 else
                 {
                     string root = Path.GetFullPath(folder!);
-                    string[] sub = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+                    string[] relativeFiles = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
                         .Select(path => Path.GetRelativePath(root, path)).ToArray();
                     string cuesFile = Path.Combine(root, "cues.forge");
-                    library.Catalog = CueCatalog.Build(sub, File.Exists(cuesFile) ? File.ReadAllText(cuesFile) : null);
+                    library.Catalog = CueCatalog.Build(relativeFiles, File.Exists(cuesFile) ? File.ReadAllText(cuesFile) : null);
                 }
                 failure = library.Catalog.Error;
             }
@@ -188,117 +188,117 @@ internal static class Assets
     internal static void Tick()
     {
         _active ??= Pending.Count > 0 ? Pending.Dequeue() : null;
-        Loading? r = _active;
-        if (r is null)
+        Loading? loading = _active;
+        if (loading is null)
         {
             return;
         }
         // A disposed library stops loading.
-        if (r.Library.IsDisposed)
+        if (loading.Library.IsDisposed)
         {
-            Abort(r);
+            Abort(loading);
             return;
         }
-        if (r.Index == r.Files.Length)
+        if (loading.Index == loading.Files.Length)
         {
             // every file is read: build the mixes, then hand out the cues
-            if (BuildNext(r))
+            if (BuildNext(loading))
             {
-                Complete(r);
+                Complete(loading);
             }
             return;
         }
-        string file = r.File;
+        string file = loading.File;
         try
         {
             // Both flags: a file used by mixes and by a direct cue is decoded once.
-            bool mix = r.MixedFiles.Contains(file);
-            bool direct = r.DirectFiles.Contains(file);
-            if (r.Ready is null)
+            bool mix = loading.MixedFiles.Contains(file);
+            bool direct = loading.DirectFiles.Contains(file);
+            if (loading.Ready is null)
             {
-                if (r.Preparing is null)
+                if (loading.Preparing is null)
                 {
-                    r.Preparing = Task.Run(() => Prepare(r.Library.PathOf(file), r.Cancel.Token));
+                    loading.Preparing = Task.Run(() => Prepare(loading.Library.PathOf(file), loading.Cancel.Token));
                 }
-                if (!r.Preparing.IsCompleted)
+                if (!loading.Preparing.IsCompleted)
                 {
                     return; // reading and checking the file, elsewhere (the next frame)
                 }
-                r.Ready = r.Preparing.GetAwaiter().GetResult();
-                r.Preparing = null;
-                if (r.Ready.Failure is AudioFailure readFailure)
+                loading.Ready = loading.Preparing.GetAwaiter().GetResult();
+                loading.Preparing = null;
+                if (loading.Ready.Failure is AudioFailure readFailure)
                 {
-                    Fail(r, readFailure);
+                    Fail(loading, readFailure);
                     return;
                 }
 
                 // A file only a direct cue uses, already loaded by a library: share its clip.
-                if (direct && !mix && Cache.TryGetValue(r.Ready.Hash, out ClipLease? cached))
+                if (direct && !mix && Cache.TryGetValue(loading.Ready.Hash, out ClipLease? cached))
                 {
                     cached.References++;
-                    Accept(r, cached); // no decode, renewal or budget check
+                    Accept(loading, cached); // no decode, renewal or budget check
                     return;
                 }
 
                 // The budget: the PCM the mixes and the clip will each hold, beside everything
                 // loaded earlier.
-                OggInfo info = r.Ready.Info;
-                int needed = (mix ? 1 : 0) + (direct && !Cache.ContainsKey(r.Ready.Hash) ? 1 : 0);
+                OggInfo info = loading.Ready.Info;
+                int needed = (mix ? 1 : 0) + (direct && !Cache.ContainsKey(loading.Ready.Hash) ? 1 : 0);
                 if (DecodedBytes + needed * info.DecodedBytes > MaxDecodedBytes
-                    || CompressedBytes + r.Ready.Data.Length > MaxCompressedBytes)
+                    || CompressedBytes + loading.Ready.Data.Length > MaxCompressedBytes)
                 {
-                    Fail(r, new AudioFailure(AudioError.AssetLimit,
+                    Fail(loading, new AudioFailure(AudioError.AssetLimit,
                         $"the audio cache is full ({MaxDecodedBytes / (1024 * 1024)} MiB decoded / "
                         + $"{MaxCompressedBytes / (1024 * 1024)} MiB compressed in total)."));
                     return;
                 }
             }
-            if (r.Decoding is null)
+            if (loading.Decoding is null)
             {
-                Prepared prepared = r.Ready;
-                CancellationToken token = r.Cancel.Token;
-                r.Decoding = Task.Run(() => VorbisDecode.Decode(prepared.Data, prepared.Info, token));
+                Prepared prepared = loading.Ready;
+                CancellationToken token = loading.Cancel.Token;
+                loading.Decoding = Task.Run(() => VorbisDecode.Decode(prepared.Data, prepared.Info, token));
                 return;
             }
-            if (!r.Decoding.IsCompleted)
+            if (!loading.Decoding.IsCompleted)
             {
                 return;
             }
-            DecodedAudio audio = r.Decoding.GetAwaiter().GetResult();
-            r.Decoding = null;
+            DecodedAudio audio = loading.Decoding.GetAwaiter().GetResult();
+            loading.Decoding = null;
             if (mix)
             {
-                r.Pcm[file] = audio;
+                loading.Pcm[file] = audio;
                 DecodedBytes += audio.Samples.Length * 4L;
             }
             if (!direct)
             {
-                Next(r); // only used by mixes: no clip of its own
+                Next(loading); // only used by mixes: no clip of its own
                 return;
             }
 
             // A library that read an identical file first: share its clip instead of uploading
             // a second copy.
-            if (Cache.TryGetValue(r.Ready.Hash, out ClipLease? shared))
+            if (Cache.TryGetValue(loading.Ready.Hash, out ClipLease? shared))
             {
                 shared.References++;
-                Accept(r, shared);
+                Accept(loading, shared);
                 return;
             }
-            AudioClip clip = MakeClip(r.Library.Identity + "/" + CueCatalog.CueName(file), audio);
-            ClipLease lease = new(r.Ready.Hash, clip, r.Ready.Data.Length, (long)audio.Frames * audio.Channels * 4L) { References = 1 };
+            AudioClip clip = MakeClip(loading.Library.Identity + "/" + CueCatalog.CueName(file), audio);
+            ClipLease lease = new(loading.Ready.Hash, clip, loading.Ready.Data.Length, (long)audio.Frames * audio.Channels * 4L) { References = 1 };
             Cache.Add(lease.Key, lease);
             CompressedBytes += lease.CompressedBytes;
             DecodedBytes += lease.DecodedBytes;
-            Accept(r, lease);
+            Accept(loading, lease);
         }
         catch (OperationCanceledException)
         {
-            Abort(r); // the library went while this file was being read or decoded
+            Abort(loading); // the library went while this file was being read or decoded
         }
         catch (Exception e)
         {
-            Fail(r, new AudioFailure(AudioError.DecodeFailed, e.ToString()));
+            Fail(loading, new AudioFailure(AudioError.DecodeFailed, e.ToString()));
         }
     }
 
@@ -333,89 +333,89 @@ internal static class Assets
 
     /// One step of a catalogue's mixed cues, one profile of one variant at a time:
     /// each is short on its own, so the cues do not have to be built in one frame.
-    private static bool BuildNext(Loading r)
+    private static bool BuildNext(Loading loading)
     {
-        AudioLibrary library = r.Library;
-        if (r.Todo is null)
+        AudioLibrary library = loading.Library;
+        if (loading.Todo is null)
         {
-            r.Todo = new Queue<CueDefinition>(
+            loading.Todo = new Queue<CueDefinition>(
                 library.Catalog.Cues.Values
-                    .Where(candidate => !candidate.IsDirect && !candidate.Clips.Any(r.Failed.ContainsKey))
+                    .Where(candidate => !candidate.IsDirect && !candidate.Clips.Any(loading.Failed.ContainsKey))
                     .OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase));
             // every file a mixed cue uses, counted, so its PCM is released after the last mix of
             // the last use is built
-            foreach (string file in r.Todo.SelectMany(cue => cue.Clips))
+            foreach (string file in loading.Todo.SelectMany(cue => cue.Clips))
             {
-                r.PcmUsers[file] = r.PcmUsers.GetValueOrDefault(file) + 1;
+                loading.PcmUsers[file] = loading.PcmUsers.GetValueOrDefault(file) + 1;
             }
         }
-        CueDefinition? cue = r.MixCue;
+        CueDefinition? cue = loading.MixCue;
         try
         {
             if (cue is null)
             {
-                if (r.Todo.Count == 0)
+                if (loading.Todo.Count == 0)
                 {
                     return true; // every mixed cue of this catalogue is built
                 }
-                cue = r.MixCue = r.Todo.Dequeue();
-                r.MixProfiles = CueMix.Profiles(cue);
-                r.MixVariants = CueMix.Variants(cue);
-                r.MixClips = new ClipLease[r.MixProfiles.Length][];
-                r.MixProfile = r.MixVariant = 0;
+                cue = loading.MixCue = loading.Todo.Dequeue();
+                loading.MixProfiles = CueMix.Profiles(cue);
+                loading.MixVariants = CueMix.Variants(cue);
+                loading.MixClips = new ClipLease[loading.MixProfiles.Length][];
+                loading.MixProfile = loading.MixVariant = 0;
             }
             // profiles no weight reaches get no mix
-            while (r.MixProfile < r.MixProfiles.Length && r.MixProfiles[r.MixProfile].Silent)
+            while (loading.MixProfile < loading.MixProfiles.Length && loading.MixProfiles[loading.MixProfile].Silent)
             {
-                r.MixProfile++;
+                loading.MixProfile++;
             }
-            if (r.MixProfile == r.MixProfiles.Length)
+            if (loading.MixProfile == loading.MixProfiles.Length)
             {
-                r.Mixed[cue.Name] = (r.MixProfiles, r.MixClips);
-                EndMix(r);
+                loading.Mixed[cue.Name] = (loading.MixProfiles, loading.MixClips);
+                EndMix(loading);
                 return false;
             }
             // One mix is rendered off the main thread; only its clip is made here.
-            if (r.Mixing is null)
+            if (loading.Mixing is null)
             {
-                MixProfile profile = r.MixProfiles[r.MixProfile];
-                int variant = r.MixVariant;
-                Dictionary<string, DecodedAudio> pcm = r.Pcm; // captured: released before the task
-                r.Mixing = Task.Run(() => CueMix.Render(
+                MixProfile profile = loading.MixProfiles[loading.MixProfile];
+                int variant = loading.MixVariant;
+                Dictionary<string, DecodedAudio> pcm = loading.Pcm; // captured: released before the task
+                loading.Mixing = Task.Run(() => CueMix.Render(
                     cue, profile, variant,
                     file => pcm[file]));
                 return false;
             }
-            if (!r.Mixing.IsCompleted)
+            if (!loading.Mixing.IsCompleted)
             {
                 return false;
             }
-            Task<MixedAudio> mixing = r.Mixing;
-            r.Mixing = null;
+            Task<MixedAudio> mixing = loading.Mixing;
+            loading.Mixing = null;
             MixedAudio mixed = mixing.GetAwaiter().GetResult();
             if (!CueMix.Fits(DecodedBytes, mixed, MaxDecodedBytes))
             {
                 // one cue's mixes may not take all of the others' memory
                 Report(library, cue, new AudioFailure(AudioError.AssetLimit,
                     $"the mix would exceed the audio cache ({MaxDecodedBytes / (1024 * 1024)} MiB decoded in total)."));
-                DropMixed(r);
-                EndMix(r);
+                DropMixed(loading);
+                EndMix(loading);
                 return false;
             }
             DecodedAudio audio = new(mixed.Samples, mixed.Channels, mixed.SampleRate);
-            string cueName = cue.Name + "#" + r.MixProfile + "." + r.MixVariant;
+            string cueName = cue.Name + "#" + loading.MixProfile + "." + loading.MixVariant;
             AudioClip clip = MakeClip(library.Identity + "/" + cueName, audio);
             ClipLease lease = new("mix:" + library.Identity + "/" + cueName, clip,
                 compressed: 0, decoded: audio.Samples.Length * 4L)
             { References = 1 };
             DecodedBytes += lease.DecodedBytes;
             library.Assets.Add(lease);
-            r.MixClips[r.MixProfile] ??= new ClipLease[r.MixVariants];
-            r.MixClips[r.MixProfile][r.MixVariant] = lease;
-            if (++r.MixVariant == r.MixVariants)
+            loading.MixClips[loading.MixProfile] ??= new ClipLease[loading.MixVariants];
+            loading.MixClips[loading.MixProfile][loading.MixVariant] = lease;
+            if (++loading.MixVariant == loading.MixVariants)
             {
-                r.MixVariant = 0;
-                r.MixProfile++;
+                loading.MixVariant = 0;
+                loading.MixProfile++;
             }
         }
         catch (Exception e)
@@ -423,16 +423,16 @@ internal static class Assets
             // a file invalid at even one of a cue's profiles fails the cue
             Report(library, cue!, new AudioFailure(AudioError.DecodeFailed,
                 $"{library.Identity}: cue '{cue!.Name}' cannot be mixed: {e}"));
-            DropMixed(r);
-            EndMix(r);
+            DropMixed(loading);
+            EndMix(loading);
         }
         return false;
     }
 
     /// Releases the clips a part-mixed cue kept: the catalogue refers to a cue only whole.
-    private static void DropMixed(Loading r)
+    private static void DropMixed(Loading loading)
     {
-        foreach (ClipLease[]? variants in r.MixClips)
+        foreach (ClipLease[]? variants in loading.MixClips)
         {
             if (variants is null)
             {
@@ -442,7 +442,7 @@ internal static class Assets
             {
                 if (lease is not null)
                 {
-                    r.Library.Assets.Remove(lease);
+                    loading.Library.Assets.Remove(lease);
                     Release(lease); // not yet registered: only this frees it
                 }
             }
@@ -459,26 +459,26 @@ internal static class Assets
         AudioLog.Report(failure);
     }
 
-    private static void EndMix(Loading r)
+    private static void EndMix(Loading loading)
     {
-        foreach (string file in r.MixCue!.Clips)
+        foreach (string file in loading.MixCue!.Clips)
         {
-            if (--r.PcmUsers[file] == 0 && r.Pcm.Remove(file, out DecodedAudio audio))
+            if (--loading.PcmUsers[file] == 0 && loading.Pcm.Remove(file, out DecodedAudio audio))
             {
                 DecodedBytes -= audio.Samples.Length * 4L;
             }
         }
-        r.MixCue = null;
-        r.MixClips = Array.Empty<ClipLease[]>();
+        loading.MixCue = null;
+        loading.MixClips = Array.Empty<ClipLease[]>();
     }
 
-    private static void FreePcm(Loading r)
+    private static void FreePcm(Loading loading)
     {
-        foreach (DecodedAudio audio in r.Pcm.Values)
+        foreach (DecodedAudio audio in loading.Pcm.Values)
         {
             DecodedBytes -= audio.Samples.Length * 4L;
         }
-        r.Pcm = new Dictionary<string, DecodedAudio>(StringComparer.OrdinalIgnoreCase);
+        loading.Pcm = new Dictionary<string, DecodedAudio>(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <remarks>
@@ -519,30 +519,30 @@ internal static class Assets
     }
 
     /// Records the current file's clip and moves on to the next file.
-    private static void Accept(Loading r, ClipLease lease)
+    private static void Accept(Loading loading, ClipLease lease)
     {
-        r.Clips[r.File] = lease;
-        r.Library.Assets.Add(lease);
-        Next(r);
+        loading.Clips[loading.File] = lease;
+        loading.Library.Assets.Add(lease);
+        Next(loading);
     }
 
-    private static void Fail(Loading r, AudioFailure failure)
+    private static void Fail(Loading loading, AudioFailure failure)
     {
-        r.Failed[r.File] = new AudioFailure(failure.Code, $"{r.File}: {failure.Detail}");
-        Next(r);
+        loading.Failed[loading.File] = new AudioFailure(failure.Code, $"{loading.File}: {failure.Detail}");
+        Next(loading);
     }
 
-    private static void Next(Loading r)
+    private static void Next(Loading loading)
     {
-        r.Ready = null;
-        r.Preparing = null;
-        r.Decoding = null;
-        r.Index++;
+        loading.Ready = null;
+        loading.Preparing = null;
+        loading.Decoding = null;
+        loading.Index++;
     }
 
-    private static void Complete(Loading r)
+    private static void Complete(Loading loading)
     {
-        AudioLibrary library = r.Library;
+        AudioLibrary library = loading.Library;
         foreach (CueDefinition cue in library.Catalog.Cues.Values.ToArray())
         {
             if (library.Catalog.Failures.ContainsKey(cue.Name))
@@ -551,10 +551,10 @@ internal static class Assets
             }
 
             // One file failing one cue downgrades the cue rather than the library
-            string? missing = cue.Clips.FirstOrDefault(r.Failed.ContainsKey);
+            string? missing = cue.Clips.FirstOrDefault(loading.Failed.ContainsKey);
             if (missing is not null)
             {
-                AudioFailure failure = r.Failed[missing];
+                AudioFailure failure = loading.Failed[missing];
                 library.Catalog.Failures[cue.Name] = failure;
                 AudioLog.Report(failure.Code, $"{library.Identity}: cue '{cue.Name}' unavailable, {failure.Detail}");
                 continue;
@@ -565,13 +565,13 @@ internal static class Assets
             {
                 // A direct cue's files have a clip each, in declaration order
                 ClipLease[] clips = cue.Layers[0].Clips
-                    .Select(file => r.Clips[file])
+                    .Select(file => loading.Clips[file])
                     .ToArray();
                 library.Cues[cue.Name] = new CueHandle(library, cue, bus,
                     new[] { new MixProfile(0, float.PositiveInfinity, 1) },
                     new[] { clips });
             }
-            else if (r.Mixed.TryGetValue(cue.Name, out var mixed))
+            else if (loading.Mixed.TryGetValue(cue.Name, out var mixed))
             {
                 library.Cues[cue.Name] = new CueHandle(library, cue, bus, mixed.Profiles, mixed.Clips);
             }
@@ -591,21 +591,21 @@ internal static class Assets
                 library.CueKeys[key] = handle;
             }
         }
-        FreePcm(r);
+        FreePcm(loading);
         library.IsLoaded = true;
         _active = null;
-        r.Cancel.Dispose();
+        loading.Cancel.Dispose();
     }
 
-    private static void Abort(Loading r)
+    private static void Abort(Loading loading)
     {
-        r.Cancel.Cancel();
-        FreePcm(r);
-        if (ReferenceEquals(_active, r))
+        loading.Cancel.Cancel();
+        FreePcm(loading);
+        if (ReferenceEquals(_active, loading))
         {
             _active = null;
         }
-        r.Library.IsLoaded = true;
+        loading.Library.IsLoaded = true;
     }
 
     internal static void ReleaseLibrary(AudioLibrary library)

@@ -250,9 +250,9 @@ namespace ForgeAudio
             public GameEventWatch(Action<uint> observer) { _observer = observer; }
             public void Dispose()
             {
-                var o = _observer; if (o == null) return;
+                if (_observer == null) return;
                 var list = new List<Action<uint>>(_gameEventObservers);
-                list.Remove(o);
+                list.Remove(_observer);
                 _gameEventObservers = list.ToArray();
                 _observer = null;
             }

@@ -13,7 +13,7 @@ namespace ForgeAudio
         internal readonly int Variants;
         internal double NextAllowed;
         internal int LastVariant = -1;
-        internal readonly int Seen;
+        internal readonly int RecordingName;
 
         internal CueHandle(AudioLibrary library, CueDefinition definition,
             BusDefinition bus, MixProfile[] profiles, ClipLease[][] clips)
@@ -23,8 +23,8 @@ namespace ForgeAudio
             Bus = bus;
             Profiles = profiles;
             Clips = clips;
-            Variants = clips.First(stretch => stretch != null).Length;
-            Seen = ForgeCore.RecordingNames.Of(library.Identity + "/" + definition.Name);
+            Variants = clips.First(variants => variants != null).Length;
+            RecordingName = ForgeCore.RecordingNames.Of(library.Identity + "/" + definition.Name);
         }
     }
 }

@@ -30,7 +30,7 @@ internal static class Engine
     private static readonly Playback[] CategoryPlays = new Playback[256];
     private static readonly BusMember[] CategoryMembers = new BusMember[256];
     private static readonly DuckSource[] Duckers = new DuckSource[256];
-    private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+    private static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
     private static int _active;
     private static bool _clearing;
     private static long _generation;
@@ -106,8 +106,8 @@ internal static class Engine
         in PlayRequest request)
     {
         var library = cue.Library;
-        var d = cue.Definition;
-        var cueName = d.Name;
+        var definition = cue.Definition;
+        var cueName = definition.Name;
         if (Refuse(library, cueName) is { } refused) return refused;
         if (_clearing || GameContext.Reloading)
             return Fail(library, cueName, AudioError.NotReady, "refused during a level or checkpoint transition.");
@@ -124,8 +124,8 @@ internal static class Engine
             (request.FixedDimension && request.Dimension < 0))
             return Fail(library, cueName, AudioError.InvalidOptions,
                 "needs gain 0-4, pitch 0.1-3, StartSeconds >= 0, Variant below the variant count, a finite position and Dimension >= 0.");
-        if (!d.Loop && !request.Prewarm && ForgeCore.Recording.Watched) Report(cue, kind, position, request, 0);
-        var place = request.IsSelf ? d.SelfPlace : d.OtherPlace;
+        if (!definition.Loop && !request.Prewarm && ForgeCore.Recording.Watched) Report(cue, kind, position, request, 0);
+        var place = request.IsSelf ? definition.SelfPlace : definition.OtherPlace;
         if (place == Place.TwoD) { kind = EmitterKind.TwoD; target = null; }
         else if (place == Place.World && kind == EmitterKind.Attached) { kind = EmitterKind.Positioned; target = null; }
 
@@ -140,7 +140,7 @@ internal static class Engine
         if (set is null) return new PlayResult(PlayStatus.DistanceCulled, null, default);
         var clip = set[variant].Clip;
         if (clip is null || clip.WasCollected) return Fail(library, cueName, AudioError.DecodeFailed, "lost its clip (destroyed by another mod).");
-        if (!d.Loop && request.StartSeconds >= clip.length)
+        if (!definition.Loop && request.StartSeconds >= clip.length)
             return Fail(library, cueName, AudioError.InvalidOptions, "StartSeconds is past the end of the clip.");
 
         object? key = request.Emitter ?? (kind == EmitterKind.TwoD ? Emitter.TwoDKey
@@ -157,10 +157,10 @@ internal static class Engine
         }
         // A bus seat is gifted to the incoming play only after the cue's limits say it may have
         // one; until then a refusal would take a seat from a voice that is about to be stopped.
-        if (free < 0 || sameCue >= d.MaxVoices || sameEmitter >= d.MaxPerEmitter)
+        if (free < 0 || sameCue >= definition.MaxVoices || sameEmitter >= definition.MaxPerEmitter)
             return Reject(cue, free < 0 ? "all 256 sound states are in use."
-                : sameCue >= d.MaxVoices ? $"maxVoices {d.MaxVoices} reached."
-                : $"maxPerEmitter {d.MaxPerEmitter} reached for emitter '{key}' (held by a play of the same cue {(now - lastSameEmitter!.Started).ToString("0.00", Inv)} s old, {lastSameEmitter.State}{(lastSameEmitter.FadeEnd > 0 ? ", fading out" : "")}).",
+                : sameCue >= definition.MaxVoices ? $"maxVoices {definition.MaxVoices} reached."
+                : $"maxPerEmitter {definition.MaxPerEmitter} reached for emitter '{key}' (held by a play of the same cue {(now - lastSameEmitter!.Started).ToString("0.00", Invariant)} s old, {lastSameEmitter.State}{(lastSameEmitter.FadeEnd > 0 ? ", fading out" : "")}).",
                 free >= 0);
 
         var dimension = kind == EmitterKind.TwoD ? -1 : request.FixedDimension ? request.Dimension : GameContext.DimensionAt(position);
@@ -172,7 +172,7 @@ internal static class Engine
         UpdatePosition(playback);
         Measure(playback);
         playback.PlacedAt = playback.Position;
-        if (playback.Attenuation <= 0 && !d.Loop) return new PlayResult(PlayStatus.DistanceCulled, null, default);
+        if (playback.Attenuation <= 0 && !definition.Loop) return new PlayResult(PlayStatus.DistanceCulled, null, default);
         var bus = cue.Bus;
         if (bus.Seats > 0)
         {
@@ -185,7 +185,7 @@ internal static class Engine
                 BusPlays[count] = other;
                 BusMembers[count++] = new BusMember(other.Cue.Definition.Priority, other.Audibility, other.Started);
             }
-            evictions = BusPolicy.Evict(BusMembers.AsSpan(0, count), bus.Seats, d.Priority, playback.Audibility, Victims);
+            evictions = BusPolicy.Evict(BusMembers.AsSpan(0, count), bus.Seats, definition.Priority, playback.Audibility, Victims);
             if (evictions < 0)
                 return Reject(cue, $"bus '{bus.Name}' holds stronger sounds in all {bus.Seats} seats for emitter '{key}'.", true);
             if (evictions > 0 && request.Prewarm)
@@ -202,13 +202,13 @@ internal static class Engine
             CategoryMembers[categoryCount++] = new BusMember(other.Cue.Definition.Priority, other.Audibility, other.Started);
         }
         var admission = CategoryPolicy.Admit(CategoryMembers.AsSpan(0, categoryCount), AudioCategories.Limits[(int)category],
-            d.Priority, playback.Audibility, out var victimIndex);
+            definition.Priority, playback.Audibility, out var victimIndex);
         if (admission == CategoryAdmission.Refuse)
             return Reject(cue, $"category '{AudioCategories.Name(category)}' has all {AudioCategories.Limits[(int)category]} places held by stronger or nearer sounds of every mod.", true);
         if (admission == CategoryAdmission.PushOut && request.Prewarm)
             return Reject(cue, $"a silent prewarm never pushes out a sound of category '{AudioCategories.Name(category)}'.", true);
-        var voice = playback.Audibility > 0 || !d.Loop ? FindVoice(playback, now) : -1;
-        if (voice < 0 && !d.Loop)
+        var voice = playback.Audibility > 0 || !definition.Loop ? FindVoice(playback, now) : -1;
+        if (voice < 0 && !definition.Loop)
             return Reject(cue, "all 64 voices are busy with sounds that may not be stolen.");
         for (var i = 0; i < evictions; i++) FadeOut(BusPlays[Victims[i]], 0.06f, EndReason.Replaced);
         if (admission == CategoryAdmission.PushOut) FadeOut(CategoryPlays[victimIndex], 0.06f, EndReason.PushedOut);
@@ -217,7 +217,7 @@ internal static class Engine
         _active++;
         handle.Playback = playback;
         if (!request.Prewarm) cue.NextAllowed = now + cue.Definition.MinInterval;
-        if (d.Loop && ForgeCore.Recording.Watched) Report(cue, kind, position, request, handle.Generation);
+        if (definition.Loop && ForgeCore.Recording.Watched) Report(cue, kind, position, request, handle.Generation);
         try
         {
             if (voice >= 0) StartVoice(playback, voice, now);
@@ -235,7 +235,7 @@ internal static class Engine
         long loop)
     {
         var shown = new ForgeCore.ShownSound(
-            cue.Seen,
+            cue.RecordingName,
             kind switch { EmitterKind.TwoD => ForgeCore.ShownPlace.Screen, EmitterKind.Attached => ForgeCore.ShownPlace.Attached,
                 _ => ForgeCore.ShownPlace.World },
             position, request.Variant, request.Pitch, request.Gain, request.IsSelf, loop);

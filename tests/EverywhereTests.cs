@@ -67,7 +67,7 @@ public class EverywhereTests
             library = Game.Load(Identity("Receive"), folder);
             using Link link = new();
             Game.Do(() => { Recording.Watched = true; Recording.Clear(); });
-            int seen = Game.Get(() => library.Cues["clicks"].Seen);
+            int seen = Game.Get(() => library.Cues["clicks"].RecordingName);
             link.Send(Play(Key(library.Identity), Key("clicks"), SyncPlace.World, variant: 1, pitch: 1.2f, x: 2, z: 3), "play-reliable");
 
             Assert.True(Game.Until(() => Recording.Shown.Any(s => s.Name == seen)));
@@ -137,7 +137,7 @@ public class EverywhereTests
             int unreadable = Net.Dropped("audio-play-unreadable"), mismatch = Net.Dropped("audio-play-mismatch");
             foreach (SyncedPlay play in wrong.Concat(wrong)) link.Send(play, sender: sender);
             link.Send(Play(lib, Key("beep"), SyncPlace.Local));
-            int beep = Game.Get(() => library.Cues["beep"].Seen);
+            int beep = Game.Get(() => library.Cues["beep"].RecordingName);
 
             List<string> log = Game.Logged(() => Assert.True(Game.Until(() => Recording.Shown.Any(s => s.Name == beep))));
             Assert.Equal((unreadable + 2, mismatch + 4), (Net.Dropped("audio-play-unreadable"), Net.Dropped("audio-play-mismatch")));
@@ -184,7 +184,7 @@ public class EverywhereTests
             AudioLibrary twin = Game.Get(() => new AudioLibrary(library.Identity.ToUpperInvariant(), folder));
             List<string> log = Game.Logged(() => Game.Do(() => { SyncPlays.Register(twin); SyncPlays.Forget(twin); }));
             Assert.Single(log, line => line.StartsWith("DuplicateLibrary") && line.Contains(twin.Identity + " and " + library.Identity + " have the same network name"));
-            int beep = Game.Get(() => library.Cues["beep"].Seen);
+            int beep = Game.Get(() => library.Cues["beep"].RecordingName);
             link.Send(Play(Key(library.Identity), Key("beep"), SyncPlace.Local));
             Assert.True(Game.Until(() => Recording.Shown.Any(s => s.Name == beep)));
 

@@ -157,12 +157,12 @@ internal static class CueCatalog
 			{
 				CheckFields(duck, new[] { "categories", "db" }, "duck");
 
-				var cats = CueSchema.Bus.DuckCategories;
+				var categoriesField = CueSchema.Bus.DuckCategories;
 
-				if (!duck.TryGetProperty("categories", out var list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() < cats.MinI || list.GetArrayLength() > cats.MaxI)
-					throw new FormatException("duck.categories must list " + cats.MinI + " to " + cats.MaxI + " categories (" + AudioCategories.Known + ").");
+				if (!duck.TryGetProperty("categories", out var list) || list.ValueKind != JsonValueKind.Array || list.GetArrayLength() < categoriesField.MinI || list.GetArrayLength() > categoriesField.MaxI)
+					throw new FormatException("duck.categories must list " + categoriesField.MinI + " to " + categoriesField.MaxI + " categories (" + AudioCategories.Known + ").");
 
-				bus.Duck = list.EnumerateArray().Select(t => CategoryOf(t, "duck.categories")).Distinct().ToArray();
+				bus.Duck = list.EnumerateArray().Select(entry => CategoryOf(entry, "duck.categories")).Distinct().ToArray();
 
 				foreach (var category in bus.Duck) bus.DuckMask |= AudioCategories.Bit(category);
 

@@ -39,9 +39,8 @@ internal static class VorbisDecode
 
         if (!container.TryInit() || provider is null)
             throw new InvalidDataException("No Vorbis stream in the Ogg container.");
-        var stream2 = new StreamDecoder(new BoundedPackets(provider, bytes.Length + 16, cancellation)) { ClipSamples = true };
-        using var _ = stream2;
-        if (stream2.Channels != info.Channels || stream2.SampleRate != info.SampleRate)
+        using var decoder = new StreamDecoder(new BoundedPackets(provider, bytes.Length + 16, cancellation)) { ClipSamples = true };
+        if (decoder.Channels != info.Channels || decoder.SampleRate != info.SampleRate)
             throw new InvalidDataException("Vorbis header disagrees with the Ogg identification page.");
 
         var channels = info.Channels;
@@ -55,13 +54,13 @@ internal static class VorbisDecode
             if (wanted == 0)
             {
                 var overflow = new float[channels];
-                var extra = stream2.Read(overflow, 0, channels);
+                var extra = decoder.Read(overflow, 0, channels);
                 if (extra == 0)
                     break;
                 throw new InvalidDataException("Vorbis audio runs more than " + ToleranceFrames + " frames past its declared end.");
             }
 
-            var read = stream2.Read(decoded, decodedTotal, wanted);
+            var read = decoder.Read(decoded, decodedTotal, wanted);
             if (read == 0)
                 break;
             decodedTotal += read;
@@ -79,16 +78,14 @@ internal static class VorbisDecode
 
     private sealed class BoundedPackets(IPacketProvider inner, int limit, CancellationToken cancellation) : IPacketProvider
     {
-        private readonly int _limit = limit;
-        private readonly CancellationToken _cancellation = cancellation;
         private int _served;
         public bool CanSeek => false;
         public int StreamSerial => inner.StreamSerial;
 
         public IPacket GetNextPacket()
         {
-            _cancellation.ThrowIfCancellationRequested();
-            if (++_served > _limit)
+            cancellation.ThrowIfCancellationRequested();
+            if (++_served > limit)
                 throw new InvalidDataException("Vorbis stream yields more packets than the file can hold.");
             var packet = inner.GetNextPacket();
             return packet is null ? null : new Packet(packet);

@@ -165,19 +165,19 @@ internal sealed class Plugin : BasePlugin
 
     private static readonly LazyGroups<HookGroup> Groups = ForgeCore.Patches
         .Groups<HookGroup>(Id, typeof(Plugin).Assembly,
-            t => t.GetCustomAttributes(typeof(LazyHookAttribute), false) is [LazyHookAttribute h] ? h.Group : null, (g, t, e) =>
+            type => type.GetCustomAttributes(typeof(LazyHookAttribute), false) is [LazyHookAttribute hook] ? hook.Group : null, (group, type, error) =>
             {
-                if (g == HookGroup.Body)
+                if (group == HookGroup.Body)
                 {
-                    BodySounds.Disable("the game's feedback player could not be hooked: " + e);
+                    BodySounds.Disable("the game's feedback player could not be hooked: " + error);
                 }
-                else if (g == HookGroup.Reserved)
+                else if (group == HookGroup.Reserved)
                 {
-                    ReservedEvents.Disable("the hook " + t.Name + " could not be put on the game: " + e);
+                    ReservedEvents.Disable("the hook " + type.Name + " could not be put on the game: " + error);
                 }
                 else
                 {
-                    Logger.Error("The " + g + " hook " + t.Name + " could not be put on the game: " + e);
+                    Logger.Error("The " + group + " hook " + type.Name + " could not be put on the game: " + error);
                 }
             });
 }
