@@ -154,7 +154,7 @@ internal static class Assets
                     string root = Path.GetFullPath(folder!);
                     string[] relativeFiles = Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
                         .Select(path => Path.GetRelativePath(root, path)).ToArray();
-                    string cuesFile = Path.Combine(root, "cues.forge");
+                    string cuesFile = Path.Combine(root, CueCatalog.SettingsFile);
                     library.Catalog = CueCatalog.Build(relativeFiles, File.Exists(cuesFile) ? File.ReadAllText(cuesFile) : null);
                 }
                 failure = library.Catalog.Error;

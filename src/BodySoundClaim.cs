@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ForgeAudio;
 using UnityEngine;
 
 namespace ForgeAudio

@@ -121,7 +121,7 @@ internal static class BodySoundAt
     [HarmonyPrefix]
     private static bool Prefix(FeedbackPlayer __instance, Vector3 __0)
     {
-        return !BodySounds.Taken(__instance, BodySound.Movement == 0 ? BodySound.Footstep : BodySound.Footstep, __0, true);
+        return !BodySounds.Taken(__instance, BodySound.Footstep, __0, true);
     }
 }
 

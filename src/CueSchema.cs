@@ -53,7 +53,7 @@ internal static class CueSchema
 
         internal static readonly Field DuckCategories = new(
             "duck.categories", FieldKind.List,
-            "The categories to lower.", Min: 1, Max: 9,
+            "The categories to lower.", Min: 1, Max: AudioCategories.Count,
             Values: AudioCategories.Names, Required: true);
 
         internal static readonly Field DuckDb = new(

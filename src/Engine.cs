@@ -14,22 +14,22 @@ namespace ForgeAudio;
 /// </summary>
 internal static class Engine
 {
-    private static readonly Playback[] Logical = new Playback[256];
-    private static readonly NativeVoice[] Voices = new NativeVoice[64];
-    private static readonly bool[] Eligible = new bool[64];
-    private static readonly VoiceRank?[] Ranks = new VoiceRank?[64];
+    private static readonly Playback[] Logical = new Playback[VoicePolicy.LogicalCapacity];
+    private static readonly NativeVoice[] Voices = new NativeVoice[VoicePolicy.Capacity];
+    private static readonly bool[] Eligible = new bool[VoicePolicy.Capacity];
+    private static readonly VoiceRank?[] Ranks = new VoiceRank?[VoicePolicy.Capacity];
     private static readonly OcclusionSchedule Occlusion = new();
     private static readonly System.Random Random = new();
     private static readonly Queue<AudioHandle> EndNotifications = new();
     private static readonly ConcurrentQueue<AudioLibrary> PendingDispose = new();
     private static readonly ConcurrentQueue<(AudioHandle Handle, float Value, ControlKind Kind)> PendingControl = new();
     private static readonly PlayOptions DefaultOptions = new();
-    private static readonly Playback[] BusPlays = new Playback[256];
-    private static readonly BusMember[] BusMembers = new BusMember[256];
-    private static readonly int[] Victims = new int[256];
-    private static readonly Playback[] CategoryPlays = new Playback[256];
-    private static readonly BusMember[] CategoryMembers = new BusMember[256];
-    private static readonly DuckSource[] Duckers = new DuckSource[256];
+    private static readonly Playback[] BusPlays = new Playback[VoicePolicy.LogicalCapacity];
+    private static readonly BusMember[] BusMembers = new BusMember[VoicePolicy.LogicalCapacity];
+    private static readonly int[] Victims = new int[VoicePolicy.LogicalCapacity];
+    private static readonly Playback[] CategoryPlays = new Playback[VoicePolicy.LogicalCapacity];
+    private static readonly BusMember[] CategoryMembers = new BusMember[VoicePolicy.LogicalCapacity];
+    private static readonly DuckSource[] Duckers = new DuckSource[VoicePolicy.LogicalCapacity];
     private static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
     private static int _active;
     private static bool _clearing;
@@ -210,8 +210,8 @@ internal static class Engine
         var voice = playback.Audibility > 0 || !definition.Loop ? FindVoice(playback, now) : -1;
         if (voice < 0 && !definition.Loop)
             return Reject(cue, "all 64 voices are busy with sounds that may not be stolen.");
-        for (var i = 0; i < evictions; i++) FadeOut(BusPlays[Victims[i]], 0.06f, EndReason.Replaced);
-        if (admission == CategoryAdmission.PushOut) FadeOut(CategoryPlays[victimIndex], 0.06f, EndReason.PushedOut);
+        for (var i = 0; i < evictions; i++) FadeOut(BusPlays[Victims[i]], BusPolicy.ReplaceFade, EndReason.Replaced);
+        if (admission == CategoryAdmission.PushOut) FadeOut(CategoryPlays[victimIndex], BusPolicy.ReplaceFade, EndReason.PushedOut);
 
         Logical[free] = playback;
         _active++;

@@ -11,7 +11,7 @@ internal sealed class OcclusionSchedule
     internal const int RaysPerFrame = 4;
     internal const double Interval = 0.2;
 
-    private readonly double[] _due = new double[64];
+    private readonly double[] _due = new double[VoicePolicy.Capacity];
     private int _frame = -1;
     private int _cursor; // Round robin, so the first slot does not take every handout
     private int _used;

@@ -26,7 +26,7 @@ internal static class SyncPlays
 	{
 		try
 		{
-			_channel = Net.Open("EvtaNix.ForgeAudio", InboxCapacity);
+			_channel = Net.Open(Plugin.Id, InboxCapacity);
 			_channel.On<SyncedPlay>(LossyName, Receive, NetDelivery.Unreliable);
 			_channel.On<SyncedPlay>(ReliableName, Receive, NetDelivery.Reliable);
 		}
@@ -85,7 +85,7 @@ internal static class SyncPlays
 
 		var here = Engine.Play(cue, spatial ? EmitterKind.Positioned : EmitterKind.TwoD, position, null, request);
 		// A burst held off here, or a play refused for a reason the other players would share, is not sent.
-		if (here.Status is PlayStatus.Throttled || here.Status is PlayStatus.Failed && here.Error!.Code is
+		if (here.Status is PlayStatus.Throttled || here.Status is PlayStatus.Failed && here.Error.Code is
 			AudioError.NotReady or AudioError.LibraryDisposed or AudioError.WrongThread or AudioError.InvalidOptions) return here;
 		// A library left out under its network name (see Register) plays here alone.
 		if (!Libraries.TryGetValue(reference.Library.Key, out var registered) || !ReferenceEquals(registered, reference.Library)) return here;

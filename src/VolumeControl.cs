@@ -9,5 +9,5 @@ namespace ForgeAudio;
 public sealed record VolumeControl(string Id, Func<float> Get, Action<float> Set)
 {
     /// <summary>The language key a row for this is named by: "volume.&lt;Id&gt;".</summary>
-    public string TextKey => "volume." + Id;
+    public string TextKey => AudioVolumes.KeyPrefix + Id;
 }

@@ -357,13 +357,13 @@ internal static class CueCatalog
 						|| point[0].ValueKind != JsonValueKind.Number || point[1].ValueKind != JsonValueKind.Number)
 						throw new FormatException("curve points must be [metres, gain] pairs.");
 
-					var metres = Range(point[0].GetSingle(), 0, 10_000, "curve metres");
+					var metres = Range(point[0].GetSingle(), 0, CueSchema.CurveMetresMax, "curve metres");
 
 					if (distances.Count > 0 && metres <= distances[^1])
 						throw new FormatException("curve metres must increase.");
 
 					distances.Add(metres);
-					gains.Add(Range(point[1].GetSingle(), 0, 4, "curve gain"));
+					gains.Add(Range(point[1].GetSingle(), 0, CueSchema.CurveGainMax, "curve gain"));
 				}
 
 				space.Curve = new DistanceCurve { Shape = DistanceCurve.Kind.Points, Distances = [ .. distances ], Gains = [ .. gains ] };

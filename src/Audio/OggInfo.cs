@@ -4,5 +4,5 @@ namespace ForgeAudio;
 internal readonly record struct OggInfo(int Channels, int SampleRate, long Frames)
 {
 	/// The file's size once decoded to 32-bit float samples.
-	internal long DecodedBytes => Frames * Channels * (long) sizeof(float);
+	internal long DecodedBytes => Frames * Channels * sizeof(float);
 }

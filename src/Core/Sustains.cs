@@ -32,10 +32,10 @@ public sealed class AudioSustain
     public bool IsActive { get; internal set; } = true;
 
     /// <summary>The current repetition's handle; null between repetitions.</summary>
-    public AudioHandle? Current => this.Voice;
+    public AudioHandle? Current => Voice;
 
     /// <summary>Stops it for good, fading the current repetition out.</summary>
-    public void Stop(float fadeSeconds = 0.15f) => Sustains.End(this, fadeSeconds);
+    public void Stop(float fadeSeconds = Sustains.DefaultFade) => Sustains.End(this, fadeSeconds);
 }
 
 /// <summary>
@@ -44,7 +44,7 @@ public sealed class AudioSustain
 /// </summary>
 internal static class Sustains
 {
-    private const float DefaultFade = 0.15f;
+    internal const float DefaultFade = 0.15f;
     private const double Interval = 0.25;
 
     private static readonly List<AudioSustain> All = new();
