@@ -1,6 +1,6 @@
 namespace ForgeAudio;
 
-/// <summary>Stable bundle categories and the seat-slate bit order.</summary>
+/// <summary>The categories every mod's sounds share: their names, voice limits, meanings and bits.</summary>
 internal static class AudioCategories
 {
     internal const int Count = 9;

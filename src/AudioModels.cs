@@ -1,6 +1,6 @@
 namespace ForgeAudio;
 
-/// <summary>The content category a cue's glob group assigns it.</summary>
+/// <summary>The content category a cue's bus assigns it.</summary>
 internal enum AudioCategory
 {
 	Ui,

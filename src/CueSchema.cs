@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace ForgeAudio;
 
-/// <summary>Everything Forge-Audio can read from a .cue file.</summary>
+/// <summary>Everything ForgeAudio can read from cues.forge.</summary>
 internal static class CueSchema
 {
     internal const int MaxClips = 32;

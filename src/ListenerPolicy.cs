@@ -1,7 +1,7 @@
 namespace ForgeAudio;
 
 /// <summary>
-/// How Forge-Audio binds its private 3D listener.
+/// How ForgeAudio binds its private 3D listener.
 /// </summary>
 internal static class ListenerPolicy
 {
