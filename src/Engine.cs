@@ -90,7 +90,7 @@ internal static class Engine
     internal static PlayRequest Pick(CueHandle cue, PlayOptions options)
     {
         var definition = cue.Definition;
-        var request = new PlayRequest
+        return new PlayRequest
         {
             Gain = options.Gain, StartSeconds = options.StartSeconds, IsSelf = options.IsSelf,
             Emitter = options.Emitter, Prewarm = options.Prewarm,
@@ -99,7 +99,6 @@ internal static class Engine
             Pitch = options.Pitch ?? definition.PitchMin + (float)Random.NextDouble() * (definition.PitchMax - definition.PitchMin),
             CueGain = GainPick.At(definition.GainMin, definition.Gain, Random.NextDouble()),
         };
-        return request;
     }
 
     internal static PlayResult Play(CueHandle cue, EmitterKind kind, Vector3 position, Transform? target,
