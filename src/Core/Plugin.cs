@@ -11,7 +11,7 @@ namespace ForgeAudio;
 [BepInDependency("EvtaNix.ForgeCore", ">=1.0.0")]
 internal sealed class Plugin : BasePlugin
 {
-    internal const string Id = "EvtaNix.ForgeAudio", Version = "1.0.0";
+    internal const string Id = AudioKit.PluginId, Version = "1.0.0";
 
     private static readonly ModLog Logger = ForgeCore.Log.For(Id);
     internal static ConfigEntry<float>? MasterVolume => _master;
