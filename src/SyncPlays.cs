@@ -57,8 +57,11 @@ internal static class SyncPlays
 	// Only a record naming this very library is removed: a stray call must not drop another library's entry.
 	internal static void Forget(AudioLibrary library)
 	{
-		if (Libraries.TryGetValue(library.Key, out var kept) && ReferenceEquals(kept, library)) Libraries.Remove(library.Key);
+		if (Registered(library)) Libraries.Remove(library.Key);
 	}
+
+	// Whether this very library is the one recorded under its network name.
+	static bool Registered(AudioLibrary library) => Libraries.TryGetValue(library.Key, out var kept) && ReferenceEquals(kept, library);
 
 	internal static PlayResult Play(AudioCue reference, CueHandle cue, SyncPlace place, Vector3 position,
 		PlayOptions? options, bool reliable)
@@ -88,7 +91,7 @@ internal static class SyncPlays
 		if (here.Status is PlayStatus.Throttled || here.Status is PlayStatus.Failed && here.Error.Code is
 			AudioError.NotReady or AudioError.LibraryDisposed or AudioError.WrongThread or AudioError.InvalidOptions) return here;
 		// A library left out under its network name (see Register) plays here alone.
-		if (!Libraries.TryGetValue(reference.Library.Key, out var registered) || !ReferenceEquals(registered, reference.Library)) return here;
+		if (!Registered(reference.Library)) return here;
 
 		Send(SyncCodec.Encode(reference.Library.Key, reference.Key, place, position.x, position.y, position.z,
 			request.Gain, request.CueGain, request.Pitch, request.StartSeconds, request.Dimension, request.Variant), reliable, cue);
